@@ -5,6 +5,8 @@
  */
 
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net.NetworkInformation;
 
 namespace Talteto.KeMove.Tools.Example
@@ -22,27 +24,19 @@ namespace Talteto.KeMove.Tools.Example
 		{
 			using (AvModuleCollector collector = new AvModuleCollector())
 			{
-				AvModule target = null;
-				foreach (AvModule module in collector.Collect())
+				IEnumerable<AvModule> modules = collector.Collect();
+				if (args.Length < 2)
 				{
-					if (args.Length < 2)
+					foreach (AvModule module in modules)
 					{
 						Console.WriteLine(module);
 					}
-					else if (module.MAC.Equals(PhysicalAddress.Parse(args[0])))
-					{
-						target = module;
-					}
-				}
-				if (args.Length < 2)
-				{
 					return;
 				}
+				PhysicalAddress mac = PhysicalAddress.Parse(args[0]);
 				// A MAC that was not collected is handed to the driver as given; it answers.
-				if (target == null)
-				{
-					target = new AvModule(true, PhysicalAddress.Parse(args[0]), null, null, null);
-				}
+				AvModule target = modules.FirstOrDefault(module => module.MAC.Equals(mac))
+					?? new AvModule(true, mac, null, null, null);
 				try
 				{
 					target.SetNmk(args[1]);
