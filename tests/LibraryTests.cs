@@ -117,12 +117,14 @@ namespace Tests {
             Assert.Equal("A", new AvBytes((byte)'A').ToString());
             Assert.Equal("\\x0a", new AvBytes((byte)0x0A).ToString());
             Assert.Equal("\"A\\x7f\\xfe\\x00\"", new AvBytes(new byte[] { 0x41, 0x7F, 0xFE, 0x00 }).ToString());
+            Assert.Equal("\"\"", new AvBytes(new byte[0]).ToString());
             Assert.Equal("ab", new AvString(new byte[] { 0x61, 0x62, 0x00, 0x63 }).Str);
             Assert.Equal(new byte[] { 0x68, 0xC3, 0xA9, 0x00 }, new AvString("h\u00e9").Utf8Zero);
 
             IntPtr psz = Marshal.AllocHGlobal(5);
             Marshal.Copy(new byte[] { 0x68, 0xC3, 0xA9, 0x00, 0x21 }, 0, psz, 5);
             Assert.Equal("h\u00e9", new AvString(psz).Str);
+            Assert.Equal("", new AvString(IntPtr.Zero).Str);
             Marshal.FreeHGlobal(psz);
         }
 

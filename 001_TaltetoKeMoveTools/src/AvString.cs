@@ -156,6 +156,11 @@ namespace Talteto.KeMove.Tools
 				Bytes = new byte[count];
 				System.Runtime.InteropServices.Marshal.Copy(psz, Bytes, 0, count);
 			}
+			else
+			{
+				// A zero pointer gives no bytes, as an empty string does.
+				Bytes = new byte[0];
+			}
 		}
 
 		/**
@@ -194,9 +199,9 @@ namespace Talteto.KeMove.Tools
 		public override string ToString()
 		{
 			StringBuilder str = new StringBuilder(1024);
-			// Two or more bytes are shown quoted; a single byte is shown bare, so 'A' shows as A
-			// and the array "AB" shows as "AB" in quotes.
-			if (Bytes.Length > 1)
+			// Any count but one is shown quoted, none as ""; a single byte is shown bare, so 'A'
+			// shows as A and the array "AB" shows as "AB" in quotes.
+			if (Bytes.Length != 1)
 			{
 				str.Append('"');
 				for (int i=0; i < Bytes.Length; i++)
