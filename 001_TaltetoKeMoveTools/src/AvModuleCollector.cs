@@ -44,7 +44,7 @@ namespace Talteto.KeMove.Tools
 			uint count = UnsafeNativeMethods.AvCollect();
 
 			// read AV module data from array
-			for (uint idx_ = 0; idx_ < count; idx_++)
+			for (uint index = 0; index < count; index++)
 			{
 				// The driver fills these out-parameters; the pointers refer to driver memory and
 				// are copied into managed arrays at once.
@@ -56,19 +56,19 @@ namespace Talteto.KeMove.Tools
 
 				// The index must stay below the count from AvCollect; the driver answers EFAULT
 				// otherwise.
-				int rc = UnsafeNativeMethods.AvGetModule(idx_, ref local, ref mac, ref nic, ref version, ref manufacturing);
+				int rc = UnsafeNativeMethods.AvGetModule(index, ref local, ref mac, ref nic, ref version, ref manufacturing);
 				if (rc == UnsafeNativeMethods.EOK)
 				{
-					byte[] mac_ = new byte[UnsafeNativeMethods.ADDR_SIZE];
+					byte[] macBytes = new byte[UnsafeNativeMethods.ADDR_SIZE];
 					// ADDR_SIZE bytes (6) are copied from each pointer, so the driver must supply
 					// both MAC and NIC addresses for every module.
-					System.Runtime.InteropServices.Marshal.Copy(mac, mac_, 0, mac_.Length);
+					System.Runtime.InteropServices.Marshal.Copy(mac, macBytes, 0, macBytes.Length);
 
-					byte[] nic_ = new byte[UnsafeNativeMethods.ADDR_SIZE];
-					System.Runtime.InteropServices.Marshal.Copy(nic, nic_, 0, nic_.Length);
+					byte[] nicBytes = new byte[UnsafeNativeMethods.ADDR_SIZE];
+					System.Runtime.InteropServices.Marshal.Copy(nic, nicBytes, 0, nicBytes.Length);
 
 					modules.Add(new AvModule(local != 0,
-						new PhysicalAddress(mac_), new PhysicalAddress(nic_),
+						new PhysicalAddress(macBytes), new PhysicalAddress(nicBytes),
 						new AvString(version).ToString(),
 						new AvString(manufacturing).ToString()));
 				}

@@ -31,7 +31,7 @@ namespace Talteto.KeMove.Tools
 		 * <summary>
 		 * Get AV module data.
 		 * </summary>
-		 * <param name="idx_">
+		 * <param name="index">
 		 * The index of the AV module from AvCollect().
 		 * </param>
 		 * <param name="local">
@@ -69,7 +69,7 @@ namespace Talteto.KeMove.Tools
 		 * </returns>
 		 */
 		[DllImport("Talteto++avmodule.dll", EntryPoint = "AvGetModule")]
-		public static extern Int32 AvGetModule(UInt32 idx_, ref Int32 local, ref IntPtr mac, ref IntPtr nic, ref IntPtr version, ref IntPtr manufacturing);
+		public static extern Int32 AvGetModule(UInt32 index, ref Int32 local, ref IntPtr mac, ref IntPtr nic, ref IntPtr version, ref IntPtr manufacturing);
 
 		/**
 		 * <summary>
