@@ -438,8 +438,8 @@ namespace CaldaVan {
             //
             this.view.Clear();
 
-            bool local;
-            bool caller;
+            bool visible;
+            bool wallboxVisible;
             // A file named show.all in the working directory switches the filter off, and every
             // module is then counted and shown.
             if(File.Exists("show.all")) {
@@ -454,27 +454,27 @@ namespace CaldaVan {
 
                 // show TALTETO modules
                 //
-                caller = false;
+                wallboxVisible = false;
                 // Order matters: a remote modem inherits the visibility of the most recent local
                 // module before it, so remote entries are expected to follow their local module in
                 // the collected sequence.
                 foreach(AvModule module in modules) {
-                    local = false;
+                    visible = false;
                     if(module.Local.Value) {
 
                         // module is local so remember the state of manufactoring
                         //
-                        local = caller = module.Manufacturing.Contains("TALTETO");
+                        visible = wallboxVisible = module.Manufacturing.Contains("TALTETO");
                     }else {
 
-                        // module is not local but the caller after the local entry
+                        // module is not local but follows the local entry
                         //
-                        local = caller;
+                        visible = wallboxVisible;
                     }
-                    if(local) {
+                    if(visible) {
                         cnt++;
                     }
-                    this.view.Add(new AvModuleView(module, local));
+                    this.view.Add(new AvModuleView(module, visible));
                 }
             }
             // The count is of visible modules only; zero makes the completion handler start
@@ -489,10 +489,10 @@ namespace CaldaVan {
             if(!module.Local.Value) {
                 text.Append(" ~ ");
             }
-            byte[] MAC = module.MAC.GetAddressBytes();
+            byte[] mac = module.MAC.GetAddressBytes();
             // Exactly six bytes are formatted, so the address is expected to be a 48-bit MAC; a
             // shorter one would throw.
-            text.AppendFormat("{0} (MAC {1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}:{6:X2})", module.Manufacturing, MAC[0], MAC[1], MAC[2], MAC[3], MAC[4], MAC[5]);
+            text.AppendFormat("{0} (MAC {1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}:{6:X2})", module.Manufacturing, mac[0], mac[1], mac[2], mac[3], mac[4], mac[5]);
             return text.ToString();
         }
 
